@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ObleRio.Tests
+{
+    /// <summary>
+    /// Runs a form on a UI thread of its own, as Application.Run does, and answers the dialogs
+    /// it opens on the way: a DialogResult for a message box, a path for a file or folder
+    /// dialog, an action for any other form. An unanswered message box gets No.
+    /// </summary>
+    static class Ui
+    {
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        public static readonly Queue<object> Answers = new Queue<object>();
+        public static readonly List<string> Messages = new List<string>();
+
+        static Control _host;
+        static Form _main;
+
+        static void Start()
+        {
+            // One UI thread serves every test: Mono's WinForms keeps its synchronization context
+            // on the first thread that ran a message loop.
+            var ready = new ManualResetEvent(false);
+            var th = new Thread(() =>
+            {
+                _host = new Control();
+                _host.CreateControl();
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (s, e) => Answer();
+                timer.Start();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            th.SetApartmentState(ApartmentState.STA);
+            th.Start();
+            ready.WaitOne();
+        }
+
+        public static void Run<T>(Func<T> make, Func<T, Task> body) where T : Form
+        {
+            if (_host == null) Start();
+            Answers.Clear(); Messages.Clear();
+            Exception err = null;
+            var done = new ManualResetEvent(false);
+            _host.BeginInvoke(new Action(() =>
+            {
+                var f = make();
+                _main = f;
+                f.Shown += async (s, e) =>
+                {
+                    try { await body(f); } catch (Exception ex) { err = ex; }
+                    finally { f.Close(); done.Set(); }
+                };
+                f.Show();
+            }));
+            Assert.True(done.WaitOne(90000), "the form did not close");
+            if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
+        }
+
+        static void Answer()
+        {
+            foreach (var f in Application.OpenForms.Cast<Form>().Where(x => x != _main && x.Modal && x.Visible).ToList())
+            {
+                object a = Answers.Count > 0 ? Answers.Dequeue() : null;
+                var dlg = f.GetType().GetField("owner", Any)?.GetValue(f);
+                if (dlg is FileDialog)
+                {
+                    ((ComboBox)Get(dlg, "fileNameComboBox")).Text = (string)a;
+                    ((Button)Get(dlg, "openSaveButton")).PerformClick();
+                }
+                else if (dlg is FolderBrowserDialog fb) { fb.SelectedPath = (string)a; f.DialogResult = DialogResult.OK; }
+                else if (a is Action<Form> act) act(f);
+                else
+                {
+                    Messages.Add((string)Get(f, "msgbox_text"));
+                    f.DialogResult = a is DialogResult r ? r : DialogResult.No;
+                }
+            }
+        }
+
+        /// <summary>Reads a field or property, private ones included.</summary>
+        public static object Get(object o, string name)
+        {
+            for (var t = o.GetType(); t != null; t = t.BaseType)
+            {
+                var fi = t.GetField(name, Any);
+                if (fi != null) return fi.GetValue(o);
+                var pi = t.GetProperty(name, Any);
+                if (pi != null) return pi.GetValue(o);
+            }
+            throw new MissingMemberException(o.GetType().Name, name);
+        }
+
+        /// <summary>Calls a method, a private one included, and awaits it when it returns a task.</summary>
+        public static async Task<object> Call(object o, string name, params object[] args)
+        {
+            var r = o.GetType().GetMethod(name, Any).Invoke(o, args);
+            if (r is Task t) await t;
+            return r;
+        }
+
+        /// <summary>Waits on the UI thread until the condition holds.</summary>
+        public static async Task Until(Func<bool> ok)
+        {
+            for (int i = 0; i < 300 && !ok(); i++) await Task.Delay(100);
+            Assert.True(ok(), "timed out");
+        }
+
+        public static string Temp()
+        {
+            var d = Path.Combine(Path.GetTempPath(), "oblerio_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+    }
+}
