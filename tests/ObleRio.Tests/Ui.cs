@@ -60,7 +60,7 @@ namespace ObleRio.Tests
                 f.Shown += async (s, e) =>
                 {
                     try { await body(f); } catch (Exception ex) { err = ex; }
-                    finally { f.Close(); done.Set(); }
+                    finally { if (!f.IsDisposed) f.Close(); done.Set(); }
                 };
                 f.Show();
             }));
@@ -70,23 +70,28 @@ namespace ObleRio.Tests
 
         static void Answer()
         {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(x => x != _main && x.Modal && x.Visible).ToList())
+            // Only the topmost modal form is answered, and only by an answer of its own kind.
+            var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x != _main && x.Modal && x.Visible);
+            if (f == null) return;
+            object a = Answers.Count > 0 ? Answers.Peek() : null;
+            var dlg = f.GetType().GetField("owner", Any)?.GetValue(f);
+            if (dlg is FileDialog)
             {
-                object a = Answers.Count > 0 ? Answers.Dequeue() : null;
-                var dlg = f.GetType().GetField("owner", Any)?.GetValue(f);
-                if (dlg is FileDialog)
-                {
-                    ((ComboBox)Get(dlg, "fileNameComboBox")).Text = (string)a;
-                    ((Button)Get(dlg, "openSaveButton")).PerformClick();
-                }
-                else if (dlg is FolderBrowserDialog fb) { fb.SelectedPath = (string)a; f.DialogResult = DialogResult.OK; }
-                else if (a is Action<Form> act) act(f);
-                else
-                {
-                    Messages.Add((string)Get(f, "msgbox_text"));
-                    f.DialogResult = a is DialogResult r ? r : DialogResult.No;
-                }
+                if (!(a is string)) { f.DialogResult = DialogResult.Cancel; return; }
+                ((ComboBox)Get(dlg, "fileNameComboBox")).Text = (string)Answers.Dequeue();
+                f.BeginInvoke(new Action(((Button)Get(dlg, "openSaveButton")).PerformClick));
             }
+            else if (dlg is FolderBrowserDialog fb)
+            {
+                if (a is string) fb.SelectedPath = (string)Answers.Dequeue();
+                f.DialogResult = a is string ? DialogResult.OK : DialogResult.Cancel;
+            }
+            else if (f.GetType().GetField("msgbox_text", Any) != null)
+            {
+                Messages.Add((string)Get(f, "msgbox_text"));
+                f.DialogResult = a is DialogResult ? (DialogResult)Answers.Dequeue() : DialogResult.No;
+            }
+            else if (a is Action<Form>) f.BeginInvoke((Action<Form>)Answers.Dequeue(), f);
         }
 
         /// <summary>Reads a field or property, private ones included.</summary>
