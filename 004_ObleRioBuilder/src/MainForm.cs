@@ -54,6 +54,7 @@ namespace ObleRio.Builder
             _platform.Width = 300;
             foreach (var p in KyOneC.Platforms()) _platform.Items.Add(p);
             if (_platform.Items.Count > 0) _platform.SelectedIndex = 0;
+            _platform.SelectedIndexChanged += (s, e) => UpdateCmd();
             conn.Controls.Add(_platform);
 
             conn.Controls.Add(S("İnformasiya bazası (siyahıdan və ya qovluq)"));
@@ -73,6 +74,7 @@ namespace ObleRio.Builder
             cred.Controls.Add(S("İstifadəçi"), 0, 0); cred.Controls.Add(S("Parol"), 1, 0);
             _user.Width = 145; _pass.Width = 145; _pass.UseSystemPasswordChar = true;
             _user.TextChanged += (s, e) => UpdateCmd();
+            _pass.TextChanged += (s, e) => UpdateCmd();
             cred.Controls.Add(_user, 0, 1); cred.Controls.Add(_pass, 1, 1);
             conn.Controls.Add(cred);
             left.Controls.Add(conn);
