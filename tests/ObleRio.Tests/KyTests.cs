@@ -1,4 +1,7 @@
+using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
@@ -36,6 +39,32 @@ namespace ObleRio.Tests
                 view.ShowCode(string.Join("\n", Enumerable.Repeat(code, 1250)), false);
                 Assert.True(sw.ElapsedMilliseconds < 5000, sw.ElapsedMilliseconds + " ms");
             });
+        }
+
+        [Fact]
+        public void HeaderShowsTheAboutTextAndStatusGoesToTheBottomLine()
+        {
+            Ui.Run(() => new KyForm("Başlıq", "Alt başlıq", "Proqram haqqında"), async f =>
+            {
+                f.Status = "Hazır";
+                var all = f.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Concat(new[] { c })).ToList();
+                Assert.Contains(all, c => c.Text == "Hazır" && c.Dock == DockStyle.Bottom);
+                all.OfType<Button>().Single(b => b.Text == "Haqqında").PerformClick();
+                Assert.Equal("Proqram haqqında", Ui.Messages.Single());
+            });
+        }
+
+        [Fact]
+        public void ShotModeSavesAPictureOfTheWindowAndCloses()
+        {
+            var dir = Ui.Temp();
+            var xml = Path.Combine(dir, "a.xml");
+            File.WriteAllText(xml, "<a><b><c>1</c></b><b><c>2</c></b><b><c>3</c></b></a>");
+            var png = Path.Combine(dir, "a.png");
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ObleRioXmlBaxici.exe");
+            using (var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + xml + "\" --kyshot=\"" + png + "\" --kysearch=2") { UseShellExecute = false }))
+                Assert.True(p.WaitForExit(60000));
+            using (var img = Image.FromFile(png)) Assert.True(img.Width > 300);
         }
     }
 }
