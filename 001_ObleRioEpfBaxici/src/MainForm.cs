@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using ModuleItem = ObleRio.EpfBaxici.V8Model.ModuleItem;
+using Quarefen = ObleRio.Ky;
 
 namespace ObleRio.EpfBaxici
 {
