@@ -55,6 +55,9 @@ namespace ObleRio.Tests
                 bases.Text = "C:\\Bazalar\\Acc";
                 Assert.Contains(" /F\"C:\\Bazalar\\Acc\" ", cmd.Text);
 
+                Ui.All(m).OfType<Button>().Single(b => b.Text == "Əmri kopyala").PerformClick();
+                Assert.Equal(cmd.Text, Clipboard.GetText());
+
                 var bat = Path.Combine(Ui.Temp(), "a.bat");
                 Ui.Answers.Enqueue(bat);
                 await Ui.Call(m, "MakeBat");

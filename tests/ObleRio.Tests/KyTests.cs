@@ -47,7 +47,7 @@ namespace ObleRio.Tests
             Ui.Run(() => new KyForm("Başlıq", "Alt başlıq", "Proqram haqqında"), async f =>
             {
                 f.Status = "Hazır";
-                var all = f.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>().Concat(new[] { c })).ToList();
+                var all = Ui.All(f).ToList();
                 Assert.Contains(all, c => c.Text == "Hazır" && c.Dock == DockStyle.Bottom);
                 all.OfType<Button>().Single(b => b.Text == "Haqqında").PerformClick();
                 Assert.Equal("Proqram haqqında", Ui.Messages.Single());

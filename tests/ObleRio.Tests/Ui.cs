@@ -94,6 +94,12 @@ namespace ObleRio.Tests
             else if (a is Action<Form>) f.BeginInvoke((Action<Form>)Answers.Dequeue(), f);
         }
 
+        /// <summary>Every control inside c, at any depth.</summary>
+        public static IEnumerable<Control> All(Control c)
+        {
+            return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+        }
+
         /// <summary>Reads a field or property, private ones included.</summary>
         public static object Get(object o, string name)
         {
