@@ -109,5 +109,20 @@ namespace ObleRio.Tests
                 Assert.Equal(new[] { "\"Çıxarılacaq qovluq\" doldurulmayıb.", "Fayl tapılmadı: /yoxdur/a.cf" }, Ui.Messages);
             });
         }
+
+        [Fact]
+        public void PlatformsAreOrderedByVersionNewestFirst()
+        {
+            // Under Mono Program Files is "", so the platforms are looked for in the working folder.
+            var dir = Ui.Temp();
+            foreach (var v in new[] { "8.3.9.2170", "8.3.24.1467", "common" })
+                Directory.CreateDirectory(Path.Combine(dir, "1cv8", v, v == "common" ? "" : "bin"));
+            File.WriteAllText(Path.Combine(dir, "1cv8", "8.3.9.2170", "bin", "1cv8.exe"), "");
+            File.WriteAllText(Path.Combine(dir, "1cv8", "8.3.24.1467", "bin", "1cv8.exe"), "");
+            var cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try { Assert.Equal(new[] { "8.3.24.1467", "8.3.9.2170" }, KyOneC.Platforms().Select(p => p.ToString())); }
+            finally { Environment.CurrentDirectory = cwd; }
+        }
     }
 }
