@@ -26,6 +26,7 @@ namespace ObleRio.Tests
 
         static Control _host;
         static Form _main;
+        static Exception _error;
 
         static void Start()
         {
@@ -34,6 +35,8 @@ namespace ObleRio.Tests
             var ready = new ManualResetEvent(false);
             var th = new Thread(() =>
             {
+                // An exception in a handler fails the test instead of opening Mono's error dialog.
+                Application.ThreadException += (s, e) => _error = e.Exception;
                 _host = new Control();
                 _host.CreateControl();
                 var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -44,13 +47,14 @@ namespace ObleRio.Tests
             }) { IsBackground = true };
             th.SetApartmentState(ApartmentState.STA);
             th.Start();
-            ready.WaitOne();
+            Assert.True(ready.WaitOne(30000), "the UI thread did not start");
         }
 
         public static void Run<T>(Func<T> make, Func<T, Task> body) where T : Form
         {
             if (_host == null) Start();
             Answers.Clear(); Messages.Clear();
+            _error = null;
             Exception err = null;
             var done = new ManualResetEvent(false);
             _host.BeginInvoke(new Action(() =>
@@ -65,14 +69,14 @@ namespace ObleRio.Tests
                 f.Show();
             }));
             Assert.True(done.WaitOne(90000), "the form did not close");
-            if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
+            if ((err = err ?? _error) != null) ExceptionDispatchInfo.Capture(err).Throw();
         }
 
         static void Answer()
         {
             // Only the topmost modal form is answered, and only by an answer of its own kind.
             var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x != _main && x.Modal && x.Visible);
-            if (f == null) return;
+            if (f == null || !f.IsHandleCreated) return;
             object a = Answers.Count > 0 ? Answers.Peek() : null;
             var dlg = f.GetType().GetField("owner", Any)?.GetValue(f);
             if (dlg is FileDialog)
