@@ -28,12 +28,15 @@ namespace ObleRio.EpfBaxici
         public int EntryCount;
         public List<ModuleItem> Modules = new List<ModuleItem>();
         public List<ModuleItem> Templates = new List<ModuleItem>();
+        private Dictionary<string, V8Entry> _plain;    // top-level non-container entries by name
 
         public static V8Model Load(string path)
         {
             byte[] d = File.ReadAllBytes(path);
             var m = new V8Model { FileName = path, FileSize = d.Length, Entries = V8.Read(d, "", true) };
             m.EntryCount = Count(m.Entries);
+            // Every <guid>.N entry looks up its description, so the names are indexed once.
+            m._plain = m.Entries.Where(e => !e.IsContainer).GroupBy(e => e.Name).ToDictionary(g => g.Key, g => g.First());
             switch (Path.GetExtension(path).ToLowerInvariant())
             {
                 case ".epf": m.Kind = "Xarici emal"; break;
@@ -92,7 +95,8 @@ namespace ObleRio.EpfBaxici
         /// <summary>Text of the top-level entry with that name, or null.</summary>
         private string Find(string name)
         {
-            return Entries.FirstOrDefault(e => e.Name == name && !e.IsContainer)?.Text;
+            V8Entry e;
+            return _plain.TryGetValue(name, out e) ? e.Text : null;
         }
 
         /// <summary>

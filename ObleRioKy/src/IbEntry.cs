@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace ObleRio
 {
@@ -18,14 +17,20 @@ namespace ObleRio
         /// <summary>Replaces the key's value, or appends the key when it is new.</summary>
         public void Set(string key, string value)
         {
-            int i = _lines.FindIndex(l => string.Equals(l.Key, key, StringComparison.OrdinalIgnoreCase));
+            int i = Find(key);
             if (i >= 0) _lines[i] = new KeyValuePair<string, string>(_lines[i].Key, value);
             else _lines.Add(new KeyValuePair<string, string>(key, value));
         }
 
+        private int Find(string key)
+        {
+            return _lines.FindIndex(l => string.Equals(l.Key, key, StringComparison.OrdinalIgnoreCase));
+        }
+
         private string Get(string key)
         {
-            return _lines.Where(l => string.Equals(l.Key, key, StringComparison.OrdinalIgnoreCase)).Select(l => l.Value).FirstOrDefault();
+            int i = Find(key);
+            return i >= 0 ? _lines[i].Value : null;
         }
 
         public string Connect { get { return Get("Connect"); } }

@@ -180,9 +180,13 @@ namespace ObleRio
                 else if (c == '\n') sb.Append(@"\par" + "\n");
                 else if (c == '\t') sb.Append(@"\tab ");
                 else if (c == '\r') { }
-                else if (c > 127 && Cp1251.GetString(Cp1251.GetBytes(new[] { c })) == c.ToString())
-                    sb.Append(@"\'").Append(Cp1251.GetBytes(new[] { c })[0].ToString("x2"));
-                else if (c > 127) sb.Append(@"\u").Append((int)(short)c).Append('?');
+                else if (c > 127)
+                {
+                    // A letter 1251 lacks comes back from its byte as another character.
+                    byte[] b = Cp1251.GetBytes(new[] { c });
+                    if (Cp1251.GetChars(b)[0] == c) sb.Append(@"\'").Append(b[0].ToString("x2"));
+                    else sb.Append(@"\u").Append((int)(short)c).Append('?');
+                }
                 else sb.Append(c);
             }
         }
