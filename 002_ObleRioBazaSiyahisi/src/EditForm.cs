@@ -101,10 +101,14 @@ namespace ObleRio.BazaSiyahisi
             if (loc.Trim().Length == 0) { Ky.Info(this, "Bazanın yerini göstərin (qovluq, server və baza adı və ya ünvan)."); return; }
             var r = _entry.Clone();
             r.Name = _name.Text.Trim();
-            r.Set("Connect", _file.Checked ? IbEntry.MakeFileConnect(_path.Text.Trim()) :
+            // Connect is built afresh only when the kind or its location changed, so parts the form does not show (wsn, …) stay.
+            bool same = _file.Checked ? _entry.Kind == "Fayl" && _path.Text == _entry.FilePath
+                : _srv.Checked ? _entry.Kind == "Server" && _server.Text == _entry.Server && _ref.Text == _entry.Ref
+                : _entry.Kind == "Veb" && _ws.Text == _entry.Ws;
+            if (!same) r.Set("Connect", _file.Checked ? IbEntry.MakeFileConnect(_path.Text.Trim()) :
                 _srv.Checked ? "Srvr=" + Q(_server.Text) + ";Ref=" + Q(_ref.Text) + ";" : "ws=" + Q(_ws.Text) + ";");
             r.Set("Folder", _folder.Text.Trim().Length > 0 ? _folder.Text.Trim() : "/");
-            r.Set("Version", _ver.Text.Trim());
+            if (_ver.Text.Trim().Length > 0 || _entry.Version != null) r.Set("Version", _ver.Text.Trim());
             Result = r;
             DialogResult = DialogResult.OK;
             Close();

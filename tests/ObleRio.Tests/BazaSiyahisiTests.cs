@@ -135,6 +135,23 @@ namespace ObleRio.Tests
             Assert.Equal(new[] { "Anbar", "Server", "srv2\\an\"bar", "/Əsas" }, new[] { r.Name, r.Kind, r.Location, r.Folder });
             Assert.Contains(r.Lines, l => l.Key == "Xyz");
             Assert.Equal(new[] { "Mühasibat", "Fayl" }, new[] { e.Name, e.Kind });
+
+            // A new name alone keeps the Connect parts the form does not show and adds no Version; a new URL is written.
+            var w = Path.Combine(dir, "ws.v8i");
+            File.WriteAllText(w, "[Anbar WS]\r\nConnect=ws=\"http://localhost/anbar\";wsn=\"kassir\";\r\nFolder=/\r\n");
+            foreach (var (url, connect) in new[] { ("http://localhost/anbar", "ws=\"http://localhost/anbar\";wsn=\"kassir\";"), ("http://localhost/yeni", "ws=\"http://localhost/yeni\";") })
+            {
+                Ui.Run(() => new EditForm(V8iFile.Load(w)[0], new[] { "/" }), async d =>
+                {
+                    ((TextBox)Ui.Get(d, "_name")).Text = "Anbar WS 2";
+                    ((TextBox)Ui.Get(d, "_ws")).Text = url;
+                    await Ui.Call(d, "Ok");
+                    r = d.Result;
+                });
+                V8iFile.Save(w, new[] { r });
+                var s = V8iFile.Load(w)[0];
+                Assert.Equal(new[] { "Anbar WS 2", connect, null }, new[] { s.Name, s.Connect, s.Version });
+            }
         }
 
         [Fact]
