@@ -257,7 +257,7 @@ namespace ObleRio.EpfBaxici
                 _code.ScrollToCaret();
                 // Copying the query into the in-text box lets FindNext select the match, starting
                 // from the caret placed at the start of that line.
-                _find.Text = _findAll.Text;
+                _find.Text = _findAll.Text.Trim();
                 FindNext();
                 return;
             }

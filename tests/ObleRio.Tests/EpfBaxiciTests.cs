@@ -58,6 +58,11 @@ namespace ObleRio.Tests
                 Assert.EndsWith("2 nəticə, 2 modul", tree.Nodes[0].Text);
                 Assert.Contains("HTTPСоединение", code.Text);
                 Assert.Equal("Запрос", code.SelectedText);
+                // A trailing space is trimmed for the in-text find too, so the hit's match is selected.
+                ((TextBox)Ui.Get(m, "_findAll")).Text = "HTTP ";
+                await Ui.Call(m, "SearchAll");
+                Assert.Equal("HTTP", code.SelectedText);
+                Assert.DoesNotContain("Tapılmadı", m.Status);
 
                 Ui.Answers.Enqueue(dst);
                 await Ui.Call(m, "Export");
