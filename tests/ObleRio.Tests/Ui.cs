@@ -30,6 +30,9 @@ namespace ObleRio.Tests
 
         static void Start()
         {
+            // Mono's file dialog first opens the desktop folder and stops on a message box when a
+            // new machine has none.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             // One UI thread serves every test: Mono's WinForms keeps its synchronization context
             // on the first thread that ran a message loop.
             var ready = new ManualResetEvent(false);
