@@ -105,8 +105,9 @@ namespace ObleRio.BazaSiyahisi
                     var r = MessageBox.Show(this, "Dəyişikliklər saxlanmayıb. Saxlanılsın?", "1C Bazalar Siyahısı",
                         MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                     if (r == DialogResult.Cancel) { e.Cancel = true; return; }
-                    // No answer simply closes and discards the changes.
-                    if (r == DialogResult.Yes) Save();
+                    // No answer simply closes and discards the changes. A failed save leaves the list
+                    // unsaved, and the form stays open.
+                    if (r == DialogResult.Yes) { Save(); e.Cancel = _dirty; }
                 }
             };
             KeyDown += (s, e) =>
@@ -166,18 +167,17 @@ namespace ObleRio.BazaSiyahisi
             if (dups.Contains(Norm(e.Connect))) return "Dublikat";
             // Any kind other than "Fayl" or "Server" is reported as a web base.
             if (e.Kind != "Fayl") return e.Kind == "Server" ? "Server bazası" : "Veb baza";
-            var f = e.DbFile;
             // Reading DbFile or Exists may throw. That case is reported as "Yoxlanmadı" instead of
             // failing the whole refill.
-            try { return f != null && f.Exists ? "Mövcuddur" : "Tapılmadı"; } catch { return "Yoxlanmadı"; }
+            try { var f = e.DbFile; return f != null && f.Exists ? "Mövcuddur" : "Tapılmadı"; } catch { return "Yoxlanmadı"; }
         }
 
         /// <summary>
-        /// Connection strings are compared after removing every quote and space, dropping trailing
-        /// semicolons and lowercasing. For example, File = "C:\Base"; and file="c:\base" both
-        /// become file=c:\base and count as duplicates.
+        /// Connection strings are compared after removing every quote and the spaces around = and ;,
+        /// dropping trailing semicolons and lowercasing. For example, File = "C:\Base"; and
+        /// file="c:\base" both become file=c:\base and count as duplicates; spaces inside a path stay.
         /// </summary>
-        static string Norm(string c) => (c ?? "").Replace("\"", "").Replace(" ", "").TrimEnd(';').ToLowerInvariant();
+        static string Norm(string c) => System.Text.RegularExpressions.Regex.Replace((c ?? "").Trim(), @"\s*([=;])\s*", "$1").Replace("\"", "").TrimEnd(';').ToLowerInvariant();
 
         void Fill()
         {
@@ -310,7 +310,9 @@ namespace ObleRio.BazaSiyahisi
             using (var d = new OpenFileDialog { Filter = "1C bazalar siyahısı (*.v8i)|*.v8i|Bütün fayllar|*.*", Title = "İdxal ediləcək .v8i faylı" })
             {
                 if (d.ShowDialog(this) != DialogResult.OK) return;
-                var add = V8iFile.Load(d.FileName);
+                List<IbEntry> add;
+                try { add = V8iFile.Load(d.FileName); }
+                catch (Exception ex) { Ky.Error(this, ex, "Fayl oxunmadı: " + d.FileName); return; }
                 var have = new HashSet<string>(_list.Select(x => Norm(x.Connect)));
                 int n = 0, skip = 0;
                 foreach (var e in add)
@@ -338,7 +340,8 @@ namespace ObleRio.BazaSiyahisi
                 if (d.ShowDialog(this) != DialogResult.OK) return;
                 // Clones of the selected entries are written rather than the listed entries
                 // themselves.
-                V8iFile.Save(d.FileName, sel.Select(x => x.Clone()));
+                try { V8iFile.Save(d.FileName, sel.Select(x => x.Clone())); }
+                catch (Exception ex) { Ky.Error(this, ex, "Saxlanmadı"); return; }
                 Status = sel.Count + " baza ixrac edildi: " + d.FileName;
                 Ky.Info(this, sel.Count + " baza faylda saxlanıldı.\n\nBu faylı başqa kompüterdə 1C başlanğıc pəncərəsində \"Əlavə et\" əvəzinə bu tətbiqin \"İdxal\" düyməsi ilə və ya 1C-nin \"Siyahını yüklə\" imkanı ilə əlavə edə bilərsiniz.");
             }
@@ -356,7 +359,8 @@ namespace ObleRio.BazaSiyahisi
                 foreach (DataGridViewRow r in _grid.Rows)
                     sb.AppendLine(string.Join(";", r.Cells.Cast<DataGridViewCell>().Select(c => "\"" + (c.Value?.ToString() ?? "").Replace("\"", "\"\"") + "\"")));
                 // UTF8Encoding(true) writes a byte-order mark before the text.
-                File.WriteAllText(d.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+                try { File.WriteAllText(d.FileName, sb.ToString(), new System.Text.UTF8Encoding(true)); }
+                catch (Exception ex) { Ky.Error(this, ex, "Saxlanmadı"); return; }
                 Status = "CSV saxlanıldı: " + d.FileName;
             }
         }

@@ -62,6 +62,12 @@ namespace ObleRio.Tests
                 await Ui.Call(m, "Save");
                 Assert.Single(Directory.GetFiles(dir, "ibases.v8i.*.bak"));
                 Assert.Contains("ehtiyat nüsxə", m.Status);
+
+                // A path that is no valid file name leaves that base unchecked and the rest shown.
+                var bad = Path.Combine(dir, "pozuq.v8i");
+                File.WriteAllText(bad, "[Pozuq]\r\nConnect=File=\"/x/a\0b\";\r\n[Server]\r\nConnect=Srvr=\"srv01\";Ref=\"acc\";\r\n");
+                await Ui.Call(m, "LoadFile", bad);
+                Assert.Equal(new[] { "Yoxlanmadı", "Server bazası" }, States(g));
             });
             var saved = File.ReadAllBytes(f);
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, saved.Take(3));
@@ -78,6 +84,13 @@ namespace ObleRio.Tests
                 Assert.Contains("hələ yoxdur", ((Label)Ui.Get(m, "_file")).Text);
                 Ui.Answers.Enqueue((Action<Form>)(d => { ((TextBox)Ui.Get(d, "_path")).Text = "/x/anbar"; Ui.Call(d, "Ok"); }));
                 await Ui.Call(m, "AddNew");
+                // A close whose save fails (a folder stands at the list's path) keeps the form and its changes.
+                Directory.CreateDirectory(f);
+                Ui.Answers.Enqueue(DialogResult.Yes);
+                m.Close();
+                Assert.StartsWith("Saxlanmadı", Ui.Messages.Last());
+                Assert.False(m.IsDisposed);
+                Directory.Delete(f);
                 await Ui.Call(m, "Save");
                 Assert.DoesNotContain("ehtiyat", m.Status);
             });
