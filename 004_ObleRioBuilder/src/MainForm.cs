@@ -276,6 +276,9 @@ namespace ObleRio.Builder
             _opDesc.Text = o.Desc + (o.Danger ? "  Bazanı dəyişən əməliyyatdır: əvvəlcə ehtiyat nüsxə (.dt) çıxarın." : "");
 
             _params.SuspendLayout();
+            // The labels and buttons are made anew on each visit, so the old ones are disposed;
+            // the reused inputs are only removed.
+            foreach (var c in _params.Controls.Cast<Control>().Where(c => c is Label || c is Button).ToList()) c.Dispose();
             _params.Controls.Clear();
             _params.RowStyles.Clear();
             foreach (var p in o.Params)
