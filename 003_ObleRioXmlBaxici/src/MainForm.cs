@@ -220,6 +220,7 @@ Fayl axınla oxunur, yüzlərlə MB-lıq fayllar da açılır: obyekt növləri 
                     string.Join(", ", hits.GroupBy(h => h.type).Select(g => g.Key + " (" + g.Count() + ")").Take(5));
                 _xml.FindNext(q);
             }
+            catch (Exception ex) { Ky.Error(this, ex, null); }
             finally { Cursor = Cursors.Default; _prog.Visible = false; }
         }
 
