@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using ModuleItem = ObleRio.EpfBaxici.V8Model.ModuleItem;
-using Quarefen = ObleRio.Ky;
 
 namespace ObleRio.EpfBaxici
 {
@@ -29,17 +28,17 @@ namespace ObleRio.EpfBaxici
         public MainForm(string file) : base("EPF/CF Baxıcı", "1C emal, hesabat və konfiqurasiya fayllarını 1C-siz açın", AboutText)
         {
             // Üst menyu
-            var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, WrapContents = false, Padding = new Padding(0, 4, 0, 4), BackColor = Quarefen.Back };
-            bar.Controls.Add(Quarefen.Btn("📂  Fayl aç", true, delegate { OpenDialog(); }));
-            bar.Controls.Add(Quarefen.Btn("Qovluğa çıxar", false, delegate { Export(); }));
-            bar.Controls.Add(new Label { Text = "Bütün modullarda axtar:", AutoSize = true, Margin = new Padding(14, 9, 4, 0), ForeColor = Quarefen.Gray });
-            _findAll.Width = 230; _findAll.Margin = new Padding(0, 5, 4, 0); _findAll.Font = Quarefen.UiFont;
+            var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, WrapContents = false, Padding = new Padding(0, 4, 0, 4), BackColor = Ky.Back };
+            bar.Controls.Add(Ky.Btn("📂  Fayl aç", true, delegate { OpenDialog(); }));
+            bar.Controls.Add(Ky.Btn("Qovluğa çıxar", false, delegate { Export(); }));
+            bar.Controls.Add(new Label { Text = "Bütün modullarda axtar:", AutoSize = true, Margin = new Padding(14, 9, 4, 0), ForeColor = Ky.Gray });
+            _findAll.Width = 230; _findAll.Margin = new Padding(0, 5, 4, 0); _findAll.Font = Ky.UiFont;
             _findAll.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { SearchAll(); e.SuppressKeyPress = true; } };
             bar.Controls.Add(_findAll);
-            bar.Controls.Add(Quarefen.Btn("Axtar", false, delegate { SearchAll(); }));
+            bar.Controls.Add(Ky.Btn("Axtar", false, delegate { SearchAll(); }));
 
             // Sol ağac
-            Quarefen.StyleTree(_tree);
+            Ky.StyleTree(_tree);
             _tree.Dock = DockStyle.Fill;
             _caption.AutoEllipsis = true;
             _tree.AfterSelect += delegate(object s, TreeViewEventArgs e) { ShowNode(e.Node); };
@@ -49,21 +48,21 @@ namespace ObleRio.EpfBaxici
             // Sağ panel
             _right = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
             var capBar = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Color.White, Padding = new Padding(8, 6, 8, 4) };
-            _caption.Dock = DockStyle.Fill; _caption.Font = Quarefen.UiBold; _caption.ForeColor = Quarefen.Dark; _caption.TextAlign = ContentAlignment.MiddleLeft;
+            _caption.Dock = DockStyle.Fill; _caption.Font = Ky.UiBold; _caption.ForeColor = Ky.Dark; _caption.TextAlign = ContentAlignment.MiddleLeft;
             var capRight = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, BackColor = Color.White };
             _find.Width = 180; _find.Margin = new Padding(0, 4, 4, 0);
             _find.KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { FindNext(); e.SuppressKeyPress = true; } };
-            _saveBin = Quarefen.Btn("Faylı saxla", false, delegate { SaveCurrent(); });
+            _saveBin = Ky.Btn("Faylı saxla", false, delegate { SaveCurrent(); });
             capRight.Controls.Add(_saveBin);
-            capRight.Controls.Add(new Label { Text = "Mətndə tap (Ctrl+F):", AutoSize = true, Margin = new Padding(8, 8, 4, 0), ForeColor = Quarefen.Gray });
+            capRight.Controls.Add(new Label { Text = "Mətndə tap (Ctrl+F):", AutoSize = true, Margin = new Padding(8, 8, 4, 0), ForeColor = Ky.Gray });
             capRight.Controls.Add(_find);
-            capRight.Controls.Add(Quarefen.Btn("Növbəti", false, delegate { FindNext(); }));
+            capRight.Controls.Add(Ky.Btn("Növbəti", false, delegate { FindNext(); }));
             capBar.Controls.Add(_caption); capBar.Controls.Add(capRight);
-            var line = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Quarefen.Line };
+            var line = new Panel { Dock = DockStyle.Top, Height = 1, BackColor = Ky.Line };
 
             // Kod və ya info cədvəli — ikisi də üst-üstə
             _code.Dock = DockStyle.Fill;
-            Quarefen.StyleGrid(_info);
+            Ky.StyleGrid(_info);
             _info.Dock = DockStyle.Fill;
             _info.ReadOnly = true; _info.Visible = false;
             _info.Columns.Add("k", "Xüsusiyyət"); _info.Columns.Add("v", "Dəyər");
@@ -80,7 +79,7 @@ namespace ObleRio.EpfBaxici
 
             var split = new SplitContainer
             {
-                Dock = DockStyle.Fill, SplitterDistance = 330, BackColor = Quarefen.Line, SplitterWidth = 6,
+                Dock = DockStyle.Fill, SplitterDistance = 330, BackColor = Ky.Line, SplitterWidth = 6,
                 FixedPanel = FixedPanel.Panel1,
             };
             split.Panel1.Controls.Add(left);
@@ -159,9 +158,9 @@ namespace ObleRio.EpfBaxici
                 BuildTree();
                 Text = Path.GetFileName(path) + " – EPF/CF Baxıcı – ObleRio";
                 Status = string.Format("{0} · {1} · {2} modul · {3} maket · {4} konteyner elementi",
-                    Path.GetFileName(path), Quarefen.Hr(_model.FileSize), _model.Modules.Count, _model.Templates.Count, _model.EntryCount);
+                    Path.GetFileName(path), Ky.Hr(_model.FileSize), _model.Modules.Count, _model.Templates.Count, _model.EntryCount);
             }
-            catch (Exception ex) { Quarefen.Error(this, ex, "Fayl açılmadı: " + path); Status = "Xəta"; }
+            catch (Exception ex) { Ky.Error(this, ex, "Fayl açılmadı: " + path); Status = "Xəta"; }
             finally { Cursor = Cursors.Default; }
         }
 
@@ -170,14 +169,14 @@ namespace ObleRio.EpfBaxici
             _tree.BeginUpdate();
             _tree.Nodes.Clear();
             TreeNode info = _tree.Nodes.Add("ℹ  Ümumi məlumat");
-            info.Tag = "info"; info.NodeFont = Quarefen.UiBold;
+            info.Tag = "info"; info.NodeFont = Ky.UiBold;
 
             // The object module group comes first and forms second. OrderBy is stable, so the
             // other groups keep the order GroupBy found them in.
             foreach (IGrouping<string, ModuleItem> g in _model.Modules.GroupBy(m => m.Group).OrderBy(g => g.Key == "Obyekt modulu" ? 0 : g.Key == "Formalar" ? 1 : 2))
             {
                 TreeNode gn = _tree.Nodes.Add("{ }  " + g.Key + " (" + g.Count() + ")");
-                gn.NodeFont = Quarefen.UiBold;
+                gn.NodeFont = Ky.UiBold;
                 foreach (ModuleItem m in g.OrderBy(x => x.Title))
                     gn.Nodes.Add(new TreeNode(m.Title + "  ·  " + m.Lines + " sətir") { Tag = m });
                 gn.Expand();
@@ -185,12 +184,12 @@ namespace ObleRio.EpfBaxici
             if (_model.Templates.Count > 0)
             {
                 TreeNode t = _tree.Nodes.Add("▦  Maketlər və digər (" + _model.Templates.Count + ")");
-                t.NodeFont = Quarefen.UiBold;
+                t.NodeFont = Ky.UiBold;
                 foreach (ModuleItem m in _model.Templates.OrderBy(x => x.Title))
                     t.Nodes.Add(new TreeNode(m.Title) { Tag = m });
             }
             TreeNode raw = _tree.Nodes.Add("⧉  Xam konteyner (" + _model.EntryCount + ")");
-            raw.NodeFont = Quarefen.UiBold;
+            raw.NodeFont = Ky.UiBold;
             AddRaw(raw, _model.Entries);
 
             _tree.EndUpdate();
@@ -202,7 +201,7 @@ namespace ObleRio.EpfBaxici
         {
             foreach (V8Entry e in list.OrderBy(x => x.Name))
             {
-                TreeNode n = parent.Nodes.Add(e.Name + (e.IsContainer ? "  [qovluq]" : "  ·  " + Quarefen.Hr(e.Data.Length)));
+                TreeNode n = parent.Nodes.Add(e.Name + (e.IsContainer ? "  [qovluq]" : "  ·  " + Ky.Hr(e.Data.Length)));
                 n.Tag = e;
                 if (e.IsContainer) AddRaw(n, e.Children);
             }
@@ -235,7 +234,7 @@ namespace ObleRio.EpfBaxici
             if (e != null)
             {
                 // For compressed entries the caption shows stored size → unpacked size.
-                _caption.Text = e.Path + (e.Compressed ? "   (sıxılmış: " + Quarefen.Hr(e.Raw.Length) + " → " + Quarefen.Hr(e.Data.Length) + ")" : "");
+                _caption.Text = e.Path + (e.Compressed ? "   (sıxılmış: " + Ky.Hr(e.Raw.Length) + " → " + Ky.Hr(e.Data.Length) + ")" : "");
                 if (e.IsContainer) _code.ShowCode("// İç-içə konteyner: " + e.Children.Count + " element. Ağacda açın.", false);
                 else if (V8.LooksText(e.Data))
                 {
@@ -275,7 +274,7 @@ namespace ObleRio.EpfBaxici
             Add("Ad", _model.Name);
             Add("Sinonim", _model.Synonym);
             Add("Fayl formatının versiyası", _model.Platform);
-            Add("Faylın ölçüsü", Quarefen.Hr(_model.FileSize));
+            Add("Faylın ölçüsü", Ky.Hr(_model.FileSize));
             Add("Modullar", _model.Modules.Count + " (" + _model.Modules.Sum(m => m.Lines) + " sətir kod)");
             Add("Maketlər və digər", _model.Templates.Count.ToString());
             Add("Konteyner elementləri", _model.EntryCount.ToString());
@@ -299,7 +298,7 @@ namespace ObleRio.EpfBaxici
         {
             if (d == null) return "";
             StringBuilder sb = new StringBuilder();
-            sb.AppendLine("// İkili məlumat: " + Quarefen.Hr(d.Length) + ". İlk 4 KB göstərilir. Tam faylı \"Faylı saxla\" ilə çıxarın.");
+            sb.AppendLine("// İkili məlumat: " + Ky.Hr(d.Length) + ". İlk 4 KB göstərilir. Tam faylı \"Faylı saxla\" ilə çıxarın.");
             sb.AppendLine("// Format: " + Sniff(d));
             sb.AppendLine();
             // At most 4096 bytes are shown, 16 per row: 256 rows, the last at offset 000FF0.
@@ -382,7 +381,7 @@ namespace ObleRio.EpfBaxici
 
         private void Export()
         {
-            if (_model == null) { Quarefen.Info(this, "Əvvəlcə faylı açın."); return; }
+            if (_model == null) { Ky.Info(this, "Əvvəlcə faylı açın."); return; }
             using (FolderBrowserDialog d = new FolderBrowserDialog { Description = "Modulların və maketlərin çıxarılacağı qovluğu seçin" })
             {
                 if (d.ShowDialog(this) != DialogResult.OK) return;
@@ -407,7 +406,7 @@ namespace ObleRio.EpfBaxici
                 count += DumpRaw(Path.Combine(root, "_xam_konteyner"), _model.Entries);
                 Status = count + " fayl çıxarıldı: " + root;
                 if (MessageBox.Show(this, count + " fayl çıxarıldı:\n" + root + "\n\nQovluq açılsın?", "Hazırdır", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                    Quarefen.OpenUrl(root);
+                    Ky.OpenUrl(root);
             }
         }
 
@@ -443,7 +442,7 @@ namespace ObleRio.EpfBaxici
             // inserted at index 0, above the info node.
             TreeNode old = _tree.Nodes.Cast<TreeNode>().FirstOrDefault(x => "search".Equals(x.Name));
             if (old != null) _tree.Nodes.Remove(old);
-            TreeNode root = new TreeNode { Name = "search", NodeFont = Quarefen.UiBold };
+            TreeNode root = new TreeNode { Name = "search", NodeFont = Ky.UiBold };
             int hits = 0, mods = 0;
             foreach (ModuleItem m in _model.Modules)
             {
