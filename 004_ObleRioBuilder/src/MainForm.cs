@@ -258,7 +258,6 @@ namespace ObleRio.Builder
             TextRenderer.DrawText(e.Graphics, o.Title, sel ? Ky.UiBold : Ky.UiFont, r, Ky.Dark, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             if (o.Danger)
             {
-                var sz = TextRenderer.MeasureText("!", Ky.UiBold);
                 TextRenderer.DrawText(e.Graphics, "⚠", Ky.UiFont, new Rectangle(e.Bounds.Right - 26, e.Bounds.Y, 22, e.Bounds.Height),
                     Color.FromArgb(180, 107, 0), TextFormatFlags.VerticalCenter);
             }
@@ -397,7 +396,7 @@ namespace ObleRio.Builder
         }
 
         // ------------------------------------------------ yoxlama və icra
-        string Validate()
+        string ValidationError()
         {
             var o = Cur;
             if (BaseArg() == null) return "Bazanı seçin və ya qovluğunu göstərin.";
@@ -414,7 +413,7 @@ namespace ObleRio.Builder
         async Task Run()
         {
             if (_busy || Cur == null) return;
-            var err = Validate();
+            var err = ValidationError();
             if (err != null) { Ky.Info(this, err); return; }
             if (!File.Exists(Exe))
             { Ky.Info(this, "1C platforması (1cv8.exe) tapılmadı. Əmri kopyalayıb və ya .bat faylı yaradıb başqa kompüterdə icra edə bilərsiniz."); return; }
@@ -509,10 +508,10 @@ namespace ObleRio.Builder
             // Returns the text after "--key=". For "--kymode=check", the key "kymode" has 6
             // characters, so Substring(9) yields "check". Returns null when the argument is
             // absent.
-            string az(string k) { var a = args.FirstOrDefault(x => x.StartsWith("--" + k + "=")); return a == null ? null : a.Substring(k.Length + 3); }
+            string Arg(string k) { var a = args.FirstOrDefault(x => x.StartsWith("--" + k + "=")); return a == null ? null : a.Substring(k.Length + 3); }
             // --kybase= ilə "Qoşulma"dakı yolu əl ilə yaz — real baza üçün
-            var bv = az("kybase"); if (bv != null) _base.Text = bv;
-            var mode = az("kymode");
+            var bv = Arg("kybase"); if (bv != null) _base.Text = bv;
+            var mode = Arg("kymode");
             // Index 5 is the module syntax check in the order BuildOps registers operations;
             // reordering that list changes what this mode runs.
             if (mode == "check") { _ops.SelectedIndex = 5; await Run(); }
@@ -521,8 +520,8 @@ namespace ObleRio.Builder
                 // Index 7 is the external processor dump. Selecting it runs ShowOp, which creates
                 // the Input controls used on the next two lines.
                 _ops.SelectedIndex = 7;
-                Cur.P("f").Input.Text = az("kyfile");
-                Cur.P("dir").Input.Text = az("kydir");
+                Cur.P("f").Input.Text = Arg("kyfile");
+                Cur.P("dir").Input.Text = Arg("kydir");
                 await Run();
             }
         }
