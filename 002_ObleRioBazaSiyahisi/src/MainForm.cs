@@ -234,7 +234,7 @@ namespace ObleRio.BazaSiyahisi
             e.Set("OrderInList", "0");
             // A new entry goes into the folder currently picked, or "/" when all folders are
             // shown.
-            e.Set("Folder", _folder.SelectedItem as string != null && (string)_folder.SelectedItem != "Hamısı" ? (string)_folder.SelectedItem : "/");
+            e.Set("Folder", _folder.SelectedItem is string f && f != "Hamısı" ? f : "/");
             e.Set("External", "0");
             e.Set("ClientConnectionSpeed", "Normal");
             e.Set("App", "Auto");
